@@ -77,6 +77,9 @@ namespace AppxTools {
 		}
 
 		private void timer1_Tick(object sender, EventArgs e) {
+			if (label1.AllowDrop) {
+				Application.Exit();
+			}
 		}
 
 		private void label1_MouseEnter(object sender, EventArgs e) {
