@@ -183,9 +183,9 @@ namespace AppxTools {
 			// invoke native via cli/node-ffi on windows needs UTF-8
 			path = UTF8Encoding.UTF8.GetString(UTF8Encoding.UTF8.GetBytes(path));
 
-			// Set per item so every block goes out as UTF-8. The round trip above turns unpaired
-			// surrogates into U+FFFD.
-			Console.OutputEncoding = UTF8Encoding.UTF8;
+			// Set per item so every block goes out as UTF-8, with no byte order mark. The round
+			// trip above turns unpaired surrogates into U+FFFD.
+			Console.OutputEncoding = new UTF8Encoding(false);
 			Console.WriteLine("path: " + path);
 			Console.WriteLine("name: " + Path.GetFileName(path));
 			Console.WriteLine("type: " + mtype);
@@ -260,9 +260,10 @@ namespace AppxTools {
 		private static string readRegistryString(string hkey, string section, string key) {
 			string output = null;
 			try {
-				// GetValue returns null when the key is missing and "" when the key exists without
-				// the value. A non-string value makes the cast throw, which yields null.
-				output = (string)Microsoft.Win32.Registry.GetValue(hkey + "\\" + section, key, "");
+				// GetValue returns null when the key or the value is missing (Mono returns the
+				// default for a missing key). A non-string value makes the cast throw, which yields
+				// null.
+				output = (string)Microsoft.Win32.Registry.GetValue(hkey + "\\" + section, key, null);
 			} catch (Exception e) {
 				Console.Error.WriteLine(e.ToString());
 				output = null;
