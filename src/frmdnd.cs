@@ -88,8 +88,8 @@ namespace AppxTools {
 
 		private void label1_DragEnter(object sender, DragEventArgs e) {
 			timer1.Stop();
-			// Accepts any effect the source offers.
-			e.Effect = DragDropEffects.All;
+			// Only a copy is taken, so the source never deletes or moves the original.
+			e.Effect = DragDropEffects.Copy;
 			toolTip1.Active = true;
 		}
 
@@ -161,12 +161,19 @@ namespace AppxTools {
 				// added to the bar total and walked depth-first, each under the same filters.
 				if (_dnd == SDND.tree) {
 					// recursion
-					string[] files = Directory.GetFiles(path);
+					string[] files, dirs;
+					try {
+						files = Directory.GetFiles(path);
+						dirs = Directory.GetDirectories(path);
+					} catch (UnauthorizedAccessException ex) {
+						// A folder that can't be read is skipped, and the rest of the drop goes on.
+						err(ex);
+						return;
+					}
 					progressBar1.Maximum += files.Length;
 					foreach (string file in files) {
 						addDropFile(file);
 					}
-					string[] dirs = Directory.GetDirectories(path);
 					progressBar1.Maximum += dirs.Length;
 					foreach (string dir in dirs) {
 						addDropFile(dir);
@@ -647,10 +654,8 @@ namespace AppxTools {
 						name = name2;
 					}
 					string val = value.ToString();
-					// Dates rendered as this text are stored as empty and so dropped. The text
-					// comes from ToString under the current culture, so the match depends on that
-					// culture's date format.
-					if (val == "1-1-4501 00:00:00") {
+					// Outlook's "no date", 1-1-4501 00:00:00, is stored as empty and so dropped.
+					if (value.Equals(new DateTime(4501, 1, 1))) {
 						val = "";
 					}
 					// The first value wins and later reads with the same key never replace it.

@@ -18,6 +18,8 @@ public class frmDnDTests {
 	[DllImport("libc")] static extern int dup2(int fd, int fd2);
 	[DllImport("libc")] static extern int open(string path, int flags, int mode);
 	[DllImport("libc")] static extern int close(int fd);
+	[DllImport("libc")] static extern int chmod(string path, int mode);
+	[DllImport("libc")] static extern int setfsuid(int uid);
 
 	static frmDnDTests() {
 		// Mono's registry: HKEY_CLASSES_ROOT is $MONO_REGISTRY_PATH/ClassesRoot, a folder per key.
@@ -60,12 +62,14 @@ public class frmDnDTests {
 	}
 
 	static DragEventArgs dragged(IDataObject data) {
-		return new DragEventArgs(data, 0, 0, 0, DragDropEffects.All, DragDropEffects.Copy);
+		return new DragEventArgs(data, 0, 0, 0, DragDropEffects.All, DragDropEffects.None);
 	}
 
 	/// <summary>
-	/// Hands the data to label1's DragDrop on the form as Main creates it, and returns what it
-	/// wrote on descriptor 1, where Mono writes once the output encoding is set.
+	/// Drags the data onto label1 of the form as Main creates it, which must take a copy, drops
+	/// it there and returns what it wrote on descriptor 1, where Mono writes once the output
+	/// encoding is set. A tree drop reads files as nobody, so that a folder without rights is
+	/// closed to root too.
 	/// </summary>
 	static string drop(IDataObject data, params string[] args) {
 		string captured = Path.Combine(folder("out"), Guid.NewGuid().ToString("N"));
@@ -76,7 +80,15 @@ public class frmDnDTests {
 		close(fd);
 		try {
 			frmDnD form = new frmDnD(args);
-			call(field(form, "label1"), "OnDragDrop", dragged(data));
+			DragEventArgs e = dragged(data);
+			call(field(form, "label1"), "OnDragEnter", e);
+			Assert.Equal(DragDropEffects.Copy, e.Effect);
+			int fsuid = setfsuid(Array.IndexOf(args, "tree") < 0 ? -1 : 65534);
+			try {
+				call(field(form, "label1"), "OnDragDrop", e);
+			} finally {
+				setfsuid(fsuid);
+			}
 			form.Dispose();
 		} finally {
 			Console.Out.Flush();
@@ -137,9 +149,13 @@ public class frmDnDTests {
 	public void TreeWritesEveryFileAtEveryDepth() {
 		string dir = folder("tree");
 		string a = file(dir, "a.log", "abc"), b = file(folder("tree/sub"), "b.log", "b");
+		string locked = folder("tree/locked"), c = file(folder("more"), "c.log", "c");
+		file(locked, "secret.log", "s");
+		chmod(locked, 0);
 		Assert.Equal(
-			block(a, "type: file\next: log\nsize: 3") + block(b, "type: file\next: log\nsize: 1") + "File Count: 2\n",
-			drop(files(dir), "tree"));
+			block(a, "type: file\next: log\nsize: 3") + block(b, "type: file\next: log\nsize: 1") +
+			block(c, "type: file\next: log\nsize: 1") + "File Count: 3\n",
+			drop(files(dir, c), "tree"));
 	}
 
 	[Fact]
@@ -202,7 +218,7 @@ public class frmDnDTests {
 	[Fact]
 	public void OutlookItemPropsAndADropWithoutOutlook() {
 		var mail = props(new {
-			MessageClass = "IPM.Note", Subject = "Hi", Categories = "", SentOn = "1-1-4501 00:00:00", Size = 42, To = "Bob"
+			MessageClass = "IPM.Note", Subject = "Hi", Categories = "", SentOn = new DateTime(4501, 1, 1), Size = 42, To = "Bob"
 		}, "Mail");
 		Assert.Equal(new Dictionary<string, string> {
 			{ "MessageClass", "IPM.Note" }, { "Size", "42" }, { "Subject", "Hi" }, { "To", "Bob" }
