@@ -10,8 +10,8 @@ using System.Windows.Forms;
 
 namespace AppxTools {
 	public partial class frmDnD : Form {
-		enum SDND { both, dir, file, tree }
-		private SDND _dnd;
+		enum DropMode { both, dir, file, tree }
+		private DropMode _mode;
 		private int fileCount = 0;
 
 		#region log
@@ -44,7 +44,7 @@ namespace AppxTools {
 					// Each argument either names a mode, matched case-insensitively, or sets the
 					// output folder if that folder exists. Other arguments are ignored and later
 					// ones win. With no mode given, the mode is both, the first enum value.
-					_dnd = (SDND)Enum.Parse(typeof(SDND), s.ToLower(), true);
+					_mode = (DropMode)Enum.Parse(typeof(DropMode), s.ToLower(), true);
 				} catch (Exception) {
 					if (Directory.Exists(s)) {
 						_dir = s;
@@ -154,12 +154,12 @@ namespace AppxTools {
 			// skipped in every mode.
 			bool isFolder = false;
 			if (Directory.Exists(path)) {
-				if (_dnd == SDND.file) {
+				if (_mode == DropMode.file) {
 					return;
 				}
 				// Tree mode prints no block for the folder itself. Its files and subfolders are
 				// added to the bar total and walked depth-first, each under the same filters.
-				if (_dnd == SDND.tree) {
+				if (_mode == DropMode.tree) {
 					// recursion
 					string[] files, dirs;
 					try {
@@ -183,7 +183,7 @@ namespace AppxTools {
 					mtype = "folder";
 					isFolder = true;
 				}
-			} else if (_dnd == SDND.dir || !File.Exists(path)) {
+			} else if (_mode == DropMode.dir || !File.Exists(path)) {
 				return;
 			}
 
