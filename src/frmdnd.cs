@@ -784,12 +784,12 @@ namespace AppxTools {
 			try {
 				// Items come from the active Explorer's current selection, not from the drag data,
 				// so the dragged items must be the selected ones.
-				object exp = ComProp(ComCall(olApp, "ActiveExplorer"), "Selection");
+				object selection = ComProp(ComCall(olApp, "ActiveExplorer"), "Selection");
 				// Maximum restarts at the selection count, and attachment counts are added per
 				// item. A null Count makes the cast throw, which ends the whole loop through the
 				// outer catch.
-				progressBar1.Maximum = (int)ComProp(exp, "Count");
-				IEnumerator ien = (IEnumerator)ComCall(exp, "GetEnumerator");
+				progressBar1.Maximum = (int)ComProp(selection, "Count");
+				IEnumerator ien = (IEnumerator)ComCall(selection, "GetEnumerator");
 				int textn = 0;
 				while (ien.MoveNext()) {
 					object olItem = null;
