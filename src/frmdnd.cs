@@ -644,14 +644,14 @@ namespace AppxTools {
 				}
 			}
 
-			private string addProp(string name, object obj = null, string name2 = null) {
+			private string addProp(string name, object obj = null, string key = null) {
 				if (obj == null) {
 					obj = item;
 				}
 				object value = ComProp(obj, name, false);
 				if (value != null) {
-					if (name2 != null) {
-						name = name2;
+					if (key != null) {
+						name = key;
 					}
 					string val = value.ToString();
 					// Outlook's "no date", 1-1-4501 00:00:00, is stored as empty and so dropped.
