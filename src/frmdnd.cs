@@ -241,7 +241,6 @@ namespace AppxTools {
 			string fileClass = null;
 			string cur = null;
 			string registryCommandString = null;
-			string filename = null;
 
 			if (extension.StartsWith(".")) {
 				fileClass = readRegistryString("HKEY_CLASSES_ROOT", extension, "");
@@ -257,11 +256,8 @@ namespace AppxTools {
 				} else {
 					registryCommandString = readRegistryString("HKEY_CLASSES_ROOT", cur + "\\shell\\" + command + "\\command", "");
 				}
-				if (registryCommandString != null) {
-					filename = registryCommandString;
-				}
 			}
-			return filename;
+			return registryCommandString;
 		}
 
 		private static string readRegistryString(string hkey, string section, string key) {
